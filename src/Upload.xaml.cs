@@ -1,0 +1,234 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Linq.Expressions;
+using System.Net;
+using System.IO;
+using System.Xml;
+using System.ComponentModel;
+using System.Threading;
+using System.Windows.Threading;
+
+namespace LiveScreenCaptureSample
+{
+	/// <summary>
+	/// Interaction logic for Upload.xaml
+	/// </summary>
+    public partial class Upload : Window
+    {
+        #region Fields
+
+        private string _sFilename = "";
+
+        public string Filename
+        {
+            get { return _sFilename; }
+            set { _sFilename = value; }
+        }
+        #endregion
+
+        private BackgroundWorker backgroundWorker12 = null;
+
+        public Upload()
+        {
+            InitializeComponent();
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            UploadFile();
+        }
+      
+        private void UploadFile()
+        {
+            string _sUser = Uri.EscapeDataString(txtUser.Text);
+            string _sPass = Uri.EscapeDataString(txtPass.Password);
+            string _sFile = Uri.EscapeDataString(Filename.Replace(@"c:\gt-videos\", ""));
+
+            string _sUrlTest = "https://training-videos.example/ServiceBus.asmx/UploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
+            _sUrlTest = string.Format(_sUrlTest, _sUser, _sPass, _sFile);
+
+            string _sUrlNotify = "https://training-videos.example/ServiceBus.asmx/NotifyUploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
+            _sUrlNotify = string.Format(_sUrlNotify, _sUser, _sPass, _sFile);
+
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlTest);
+
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();  
+            Stream dataStream = response.GetResponseStream();
+            StreamReader reader = new StreamReader(dataStream);
+
+            string responseFromServer = reader.ReadToEnd();
+
+            string _s3url = "";
+            using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer)))
+            {
+                _oXmlReaderResponseDetails.ReadToFollowing("Payload");
+                _s3url = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                _oXmlReaderResponseDetails.ReadToFollowing("HasError");
+                string _sHasError = _oXmlReaderResponseDetails.ReadElementContentAsString();
+
+                if (Convert.ToBoolean(_sHasError))
+                {
+                    lblMsg.Content = _s3url;
+                    return;
+                }
+            }
+
+            btnUpload.IsEnabled = false;
+            backgroundWorker12 = new BackgroundWorker();
+            backgroundWorker12.WorkerSupportsCancellation = true;
+            backgroundWorker12.DoWork += (s, args) =>
+            {
+                try
+                {
+                    BackgroundWorker worker = s as BackgroundWorker;
+                    WebRequest request_2 = WebRequest.Create(_s3url);
+                    request_2.Method = "PUT";
+                    request_2.Timeout = -1;
+                    using (FileStream file = File.Open(Filename, FileMode.Open))
+                    {
+                        request_2.ContentType = "application/octet-stream";
+                        request_2.ContentLength = file.Length;
+
+                        var stream = request_2.GetRequestStream();
+                        byte[] buffer = new byte[1024];
+
+                        int _r = 0, _readOffset = 0;
+
+                        while ((_r = file.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            if (worker.CancellationPending)
+                            {
+                                return;
+                            }
+
+                            _readOffset += _r;
+                            stream.Write(buffer, 0, _r);
+                            updateProgressBar(bar, 0, file.Length, _readOffset, lblMsg, "kb", Filename);
+                        }
+
+                        stream.Flush();
+                        stream.Close();  
+                    }
+
+                    try
+                    {
+                        using (WebResponse response_1 = request_2.GetResponse())
+                        {
+                            Console.WriteLine(((HttpWebResponse)response_1).StatusDescription);
+
+                            using (var stream = response_1.GetResponseStream())
+                            {
+                                using (StreamReader sr = new StreamReader(stream))
+                                {
+                                    var sResult = sr.ReadToEnd();
+                                    Console.WriteLine(sResult);
+                                }
+                            }
+                        }
+                    }
+                    catch (WebException ex)
+                    {
+                        StreamReader _oSr = new StreamReader(ex.Response.GetResponseStream());
+                        string msg = _oSr.ReadToEnd();
+
+                        lblMsg.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+                        delegate() {
+                            lblMsg.Content = msg;
+                        }));
+
+                        return;
+                    }
+
+                    var _oNotifyRequest = (HttpWebRequest)WebRequest.Create(_sUrlNotify);
+                    var _oNotifyResponze = (HttpWebResponse)_oNotifyRequest.GetResponse();
+                    Stream notifyDataStream = _oNotifyResponze.GetResponseStream();
+                    StreamReader notifyReader = new StreamReader(notifyDataStream);
+
+                    var responseFromServer_2 = notifyReader.ReadToEnd();
+
+                    using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer_2)))
+                    {
+                        _oXmlReaderResponseDetails.ReadToFollowing("Payload");
+                        var _s3url_2 = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                        _oXmlReaderResponseDetails.ReadToFollowing("HasError");
+                        string _sHasError_2 = _oXmlReaderResponseDetails.ReadElementContentAsString();
+
+                        if (Convert.ToBoolean(_sHasError_2))
+                        {
+                            Console.WriteLine("Error:" + _s3url_2);
+                        }
+                    }
+                   
+                    lblMsg.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+                       delegate()
+                       {
+                           lblMsg.Content = "Upload Completo!";
+                       }));
+
+                    btnCancel.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+                       delegate()
+                       {
+                           btnCancel.Content = "Sair";
+                       }));
+                }
+                catch (Exception ex)
+                {
+                    lblMsg.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+                       delegate() {
+                           lblMsg.Content = ex.Message;
+                       }));
+
+                    btnUpload.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
+                       delegate()
+                       {
+                           btnUpload.IsEnabled = true;
+                       }));
+                }
+            };
+
+            backgroundWorker12.RunWorkerAsync();
+        }
+      
+        private void updateProgressBar(System.Windows.Controls.ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
+        {
+            bar.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
+                new DispatcherOperationCallback(delegate
+                {
+                    bar.Minimum = min;
+
+                    bar.Maximum = max;
+
+                    bar.Value = value;
+
+                    if (label != null)
+                    {
+                        string s = string.Format("{0} / {1} {2}",
+                            value == Int32.MinValue ? "0" : (value / 1024).ToString("#,0"),
+                            max == Int32.MaxValue ? "0" : (max / 1024).ToString("#,0"),
+                            labelPostFix);
+                        if (!String.IsNullOrEmpty(filepath))
+                            s += string.Format(" ({0})", new FileInfo(filepath).Name);
+                        label.Content = s;                        
+                    }
+
+                    return null;
+                }),
+                null
+            );
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            if (backgroundWorker12 != null)
+            {
+                if (backgroundWorker12.IsBusy)
+                {
+                    backgroundWorker12.CancelAsync();
+                    backgroundWorker12.Dispose();
+                }
+            }
+            Close();
+        }
+    }
+}
