@@ -8,6 +8,7 @@ using System.Xml;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows.Threading;
+using System.Configuration;
 
 namespace LiveScreenCaptureSample
 {
@@ -45,10 +46,10 @@ namespace LiveScreenCaptureSample
             string _sPass = Uri.EscapeDataString(txtPass.Password);
             string _sFile = Uri.EscapeDataString(Filename.Replace(@"c:\gt-videos\", ""));
 
-            string _sUrlTest = "https://training-videos.example/ServiceBus.asmx/UploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
+            string _sUrlTest = ConfigurationManager.AppSettings["ServiceBusUrl"] + "UploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
             _sUrlTest = string.Format(_sUrlTest, _sUser, _sPass, _sFile);
 
-            string _sUrlNotify = "https://training-videos.example/ServiceBus.asmx/NotifyUploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
+            string _sUrlNotify = ConfigurationManager.AppSettings["ServiceBusUrl"] + "NotifyUploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
             _sUrlNotify = string.Format(_sUrlNotify, _sUser, _sPass, _sFile);
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlTest);
