@@ -52,27 +52,36 @@ namespace LiveScreenCaptureSample
             string _sUrlNotify = ConfigurationManager.AppSettings["ServiceBusUrl"] + "NotifyUploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
             _sUrlNotify = string.Format(_sUrlNotify, _sUser, _sPass, _sFile);
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlTest);
-
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();  
-            Stream dataStream = response.GetResponseStream();
-            StreamReader reader = new StreamReader(dataStream);
-
-            string responseFromServer = reader.ReadToEnd();
-
             string _s3url = "";
-            using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer)))
+            try
             {
-                _oXmlReaderResponseDetails.ReadToFollowing("Payload");
-                _s3url = _oXmlReaderResponseDetails.ReadElementContentAsString();
-                _oXmlReaderResponseDetails.ReadToFollowing("HasError");
-                string _sHasError = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlTest);
 
-                if (Convert.ToBoolean(_sHasError))
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();  
+                Stream dataStream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(dataStream);
+
+                string responseFromServer = reader.ReadToEnd();
+                response.Close();
+
+                using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer)))
                 {
-                    lblMsg.Content = _s3url;
-                    return;
+                    _oXmlReaderResponseDetails.ReadToFollowing("Payload");
+                    _s3url = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                    _oXmlReaderResponseDetails.ReadToFollowing("HasError");
+                    string _sHasError = _oXmlReaderResponseDetails.ReadElementContentAsString();
+
+                    if (Convert.ToBoolean(_sHasError))
+                    {
+                        lblMsg.Content = _s3url;
+                        return;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                lblMsg.Content = ex.Message;
+                return;
             }
 
             btnUpload.IsEnabled = false;
@@ -86,7 +95,7 @@ namespace LiveScreenCaptureSample
                     WebRequest request_2 = WebRequest.Create(_s3url);
                     request_2.Method = "PUT";
                     request_2.Timeout = -1;
-                    using (FileStream file = File.Open(Filename, FileMode.Open))
+                    using (FileStream file = File.OpenRead(Filename))
                     {
                         request_2.ContentType = "application/octet-stream";
                         request_2.ContentLength = file.Length;
@@ -130,12 +139,16 @@ namespace LiveScreenCaptureSample
                     }
                     catch (WebException ex)
                     {
+                        if (ex.Response == null)
+                            throw;
+
                         StreamReader _oSr = new StreamReader(ex.Response.GetResponseStream());
                         string msg = _oSr.ReadToEnd();
 
                         lblMsg.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
                         delegate() {
                             lblMsg.Content = msg;
+                            btnUpload.IsEnabled = true;
                         }));
 
                         return;
@@ -147,6 +160,7 @@ namespace LiveScreenCaptureSample
                     StreamReader notifyReader = new StreamReader(notifyDataStream);
 
                     var responseFromServer_2 = notifyReader.ReadToEnd();
+                    _oNotifyResponze.Close();
 
                     using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer_2)))
                     {
@@ -157,7 +171,7 @@ namespace LiveScreenCaptureSample
 
                         if (Convert.ToBoolean(_sHasError_2))
                         {
-                            Console.WriteLine("Error:" + _s3url_2);
+                            throw new Exception(_s3url_2);
                         }
                     }
                    
