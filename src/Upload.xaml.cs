@@ -28,7 +28,7 @@ namespace LiveScreenCaptureSample
         }
         #endregion
 
-        private BackgroundWorker backgroundWorker12 = null;
+        private BackgroundWorker backgroundWorker = null;
 
         public Upload()
         {
@@ -85,9 +85,9 @@ namespace LiveScreenCaptureSample
             }
 
             btnUpload.IsEnabled = false;
-            backgroundWorker12 = new BackgroundWorker();
-            backgroundWorker12.WorkerSupportsCancellation = true;
-            backgroundWorker12.DoWork += (s, args) =>
+            backgroundWorker = new BackgroundWorker();
+            backgroundWorker.WorkerSupportsCancellation = true;
+            backgroundWorker.DoWork += (s, args) =>
             {
                 try
                 {
@@ -202,7 +202,7 @@ namespace LiveScreenCaptureSample
                 }
             };
 
-            backgroundWorker12.RunWorkerAsync();
+            backgroundWorker.RunWorkerAsync();
         }
       
         private void updateProgressBar(System.Windows.Controls.ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
@@ -235,12 +235,12 @@ namespace LiveScreenCaptureSample
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            if (backgroundWorker12 != null)
+            if (backgroundWorker != null)
             {
-                if (backgroundWorker12.IsBusy)
+                if (backgroundWorker.IsBusy)
                 {
-                    backgroundWorker12.CancelAsync();
-                    backgroundWorker12.Dispose();
+                    backgroundWorker.CancelAsync();
+                    backgroundWorker.Dispose();
                 }
             }
             Close();
