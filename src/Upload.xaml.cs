@@ -46,8 +46,8 @@ namespace LiveScreenCaptureSample
             string _sPass = Uri.EscapeDataString(txtPass.Password);
             string _sFile = Uri.EscapeDataString(Filename.Replace(@"c:\gt-videos\", ""));
 
-            string _sUrlTest = ConfigurationManager.AppSettings["ServiceBusUrl"] + "UploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
-            _sUrlTest = string.Format(_sUrlTest, _sUser, _sPass, _sFile);
+            string _sUrlUpload = ConfigurationManager.AppSettings["ServiceBusUrl"] + "UploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
+            _sUrlUpload = string.Format(_sUrlUpload, _sUser, _sPass, _sFile);
 
             string _sUrlNotify = ConfigurationManager.AppSettings["ServiceBusUrl"] + "NotifyUploadVideo?username={0}&pass={1}&filename={2}&appkey=YOUR_APP_KEY";
             _sUrlNotify = string.Format(_sUrlNotify, _sUser, _sPass, _sFile);
@@ -55,7 +55,7 @@ namespace LiveScreenCaptureSample
             string _s3url = "";
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlTest);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_sUrlUpload);
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();  
                 Stream dataStream = response.GetResponseStream();
@@ -92,15 +92,15 @@ namespace LiveScreenCaptureSample
                 try
                 {
                     BackgroundWorker worker = s as BackgroundWorker;
-                    WebRequest request_2 = WebRequest.Create(_s3url);
-                    request_2.Method = "PUT";
-                    request_2.Timeout = -1;
+                    WebRequest uploadRequest = WebRequest.Create(_s3url);
+                    uploadRequest.Method = "PUT";
+                    uploadRequest.Timeout = -1;
                     using (FileStream file = File.OpenRead(Filename))
                     {
-                        request_2.ContentType = "application/octet-stream";
-                        request_2.ContentLength = file.Length;
+                        uploadRequest.ContentType = "application/octet-stream";
+                        uploadRequest.ContentLength = file.Length;
 
-                        var stream = request_2.GetRequestStream();
+                        var stream = uploadRequest.GetRequestStream();
                         byte[] buffer = new byte[1024];
 
                         int _r = 0, _readOffset = 0;
@@ -123,11 +123,11 @@ namespace LiveScreenCaptureSample
 
                     try
                     {
-                        using (WebResponse response_1 = request_2.GetResponse())
+                        using (WebResponse uploadResponse = uploadRequest.GetResponse())
                         {
-                            Console.WriteLine(((HttpWebResponse)response_1).StatusDescription);
+                            Console.WriteLine(((HttpWebResponse)uploadResponse).StatusDescription);
 
-                            using (var stream = response_1.GetResponseStream())
+                            using (var stream = uploadResponse.GetResponseStream())
                             {
                                 using (StreamReader sr = new StreamReader(stream))
                                 {
@@ -155,23 +155,23 @@ namespace LiveScreenCaptureSample
                     }
 
                     var _oNotifyRequest = (HttpWebRequest)WebRequest.Create(_sUrlNotify);
-                    var _oNotifyResponze = (HttpWebResponse)_oNotifyRequest.GetResponse();
-                    Stream notifyDataStream = _oNotifyResponze.GetResponseStream();
+                    var _oNotifyResponse = (HttpWebResponse)_oNotifyRequest.GetResponse();
+                    Stream notifyDataStream = _oNotifyResponse.GetResponseStream();
                     StreamReader notifyReader = new StreamReader(notifyDataStream);
 
-                    var responseFromServer_2 = notifyReader.ReadToEnd();
-                    _oNotifyResponze.Close();
+                    var notifyResponseFromServer = notifyReader.ReadToEnd();
+                    _oNotifyResponse.Close();
 
-                    using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(responseFromServer_2)))
+                    using (XmlReader _oXmlReaderResponseDetails = XmlReader.Create(new StringReader(notifyResponseFromServer)))
                     {
                         _oXmlReaderResponseDetails.ReadToFollowing("Payload");
-                        var _s3url_2 = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                        var _sNotifyPayload = _oXmlReaderResponseDetails.ReadElementContentAsString();
                         _oXmlReaderResponseDetails.ReadToFollowing("HasError");
-                        string _sHasError_2 = _oXmlReaderResponseDetails.ReadElementContentAsString();
+                        string _sNotifyHasError = _oXmlReaderResponseDetails.ReadElementContentAsString();
 
-                        if (Convert.ToBoolean(_sHasError_2))
+                        if (Convert.ToBoolean(_sNotifyHasError))
                         {
-                            throw new Exception(_s3url_2);
+                            throw new Exception(_sNotifyPayload);
                         }
                     }
                    
