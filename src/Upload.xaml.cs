@@ -94,7 +94,7 @@ namespace LiveScreenCaptureSample
                     BackgroundWorker worker = s as BackgroundWorker;
                     WebRequest uploadRequest = WebRequest.Create(_s3url);
                     uploadRequest.Method = "PUT";
-                    uploadRequest.Timeout = -1;
+                    uploadRequest.Timeout = Timeout.Infinite;
                     using (FileStream file = File.OpenRead(Filename))
                     {
                         uploadRequest.ContentType = "application/octet-stream";
@@ -205,7 +205,7 @@ namespace LiveScreenCaptureSample
             backgroundWorker.RunWorkerAsync();
         }
       
-        private void updateProgressBar(System.Windows.Controls.ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
+        private void updateProgressBar(ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
         {
             bar.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new DispatcherOperationCallback(delegate
