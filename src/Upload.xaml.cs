@@ -205,7 +205,7 @@ namespace LiveScreenCaptureSample
             backgroundWorker.RunWorkerAsync();
         }
       
-        private void updateProgressBar(ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
+        private void updateProgressBar(System.Windows.Controls.ProgressBar bar, long min, long max, long value, Label label, string labelPostFix, string filepath)
         {
             bar.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new DispatcherOperationCallback(delegate
